@@ -234,8 +234,13 @@ namespace ProcessControllerBlock
         public ProcessTimeLimitT[] TimeLimits;
         public void Prepare()
         {
+            // TimeLimits is null when the file has no limits element; that loads as no limits.
+            if (this.TimeLimits == null)
+            {
+                this.TimeLimits = new ProcessTimeLimitT[0];
+            }
+
             ProcessTimeLimitT[] limitArray = this.TimeLimits;
-            // TimeLimits is null when the file has no limits element, which makes this loop throw.
             for (int i = 0; i < limitArray.Length; i++)
             {
                 ProcessTimeLimitT limit = limitArray[i];

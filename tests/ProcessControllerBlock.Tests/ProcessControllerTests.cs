@@ -96,6 +96,18 @@ namespace ProcessControllerBlock.Tests
             Assert.Throws<InvalidOperationException>(() => new ProcessController(this.NewParameter()));
         }
 
+        [Fact]
+        public void SettingsWithoutTimeLimitsLoadAsNoLimits()
+        {
+            this.WriteSettings(Limit(NewName(), 1));
+            this.StartController();
+
+            // a reload that throws on the thread pool ends the test run itself
+            File.WriteAllText(this.settingsFile, "<ProcessConfigurationT />");
+            Thread.Sleep(2500);
+            this.StartController();
+        }
+
         private static string NewName()
         {
             // Linux matches process names on their first 15 characters only.
