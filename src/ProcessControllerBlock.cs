@@ -62,7 +62,16 @@ namespace ProcessControllerBlock
 
             // Loaded after the watcher is enabled so a change made during startup still triggers a
             // reload. An invalid file here throws out of the constructor.
-            this.controllerSettings = this.LoadConfiguration(this.parameter);
+            try
+            {
+                this.controllerSettings = this.LoadConfiguration(this.parameter);
+            }
+            catch (Exception)
+            {
+                // no watcher is left raising events for a controller that was never made
+                this.configWatcher.Dispose();
+                throw;
+            }
         }
 
         private void configWatcher_Changed(object sender, FileSystemEventArgs e)
@@ -85,6 +94,10 @@ namespace ProcessControllerBlock
             {
                 // delay for other process to stop access the configuration.
                 // We will try to update it again when another file modified event trigger.
+            }
+            catch (InvalidOperationException)
+            {
+                // a partly written or malformed file keeps the last settings until the next change.
             }
         }
 
@@ -188,8 +201,8 @@ namespace ProcessControllerBlock
                         {
                             // StartTime is local time, so the comparison uses DateTime.Now rather
                             // than UtcNow. Reading StartTime or killing can raise Win32Exception
-                            // for processes this account cannot open, or ones that already exited;
-                            // those are skipped.
+                            // for processes this account cannot open, or InvalidOperationException
+                            // for ones that already exited; those are skipped.
                             if ((DateTime.Now - process.StartTime) > runningTime)
                             {
                                 // If time lasts beyond the limit, throw attemp to kill it.
@@ -198,6 +211,9 @@ namespace ProcessControllerBlock
                             }
                         }
                         catch (Win32Exception)
+                        {
+                        }
+                        catch (InvalidOperationException)
                         {
                         }
                     }

@@ -67,12 +67,18 @@ namespace ProcessControllerBlock.Tests
             this.WriteSettings(Limit(name, 1));
             Assert.True(WaitFor(() => first.HasExited));
 
+            // a partly written file keeps the last settings
+            File.WriteAllText(this.settingsFile, "<ProcessConfigurationT><TimeLim");
+            Thread.Sleep(2500);
+            Process second = this.StartProcess(name);
+            Assert.True(WaitFor(() => second.HasExited));
+
             // the reload waits a second before it reads
             File.Delete(this.settingsFile);
             Thread.Sleep(2500);
-            Process second = this.StartProcess(name);
+            Process third = this.StartProcess(name);
             Thread.Sleep(3000);
-            Assert.False(second.HasExited);
+            Assert.False(third.HasExited);
         }
 
         [Fact]
