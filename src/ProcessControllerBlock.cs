@@ -152,15 +152,15 @@ namespace ProcessControllerBlock
                 XmlSerializer serializer = new XmlSerializer(typeof(ProcessConfigurationT));
                 using (StreamReader reader = new StreamReader(configPathAndName))
                 {
-                    ProcessConfigurationT time = serializer.Deserialize(reader) as ProcessConfigurationT;
+                    ProcessConfigurationT configuration = serializer.Deserialize(reader) as ProcessConfigurationT;
 
-                    if (time != null)
+                    if (configuration != null)
                     {
                         // there is configuration, prepare it.
-                        time.Prepare();
+                        configuration.Prepare();
                     }
 
-                    return time;
+                    return configuration;
                 }
             }
         }
