@@ -80,7 +80,7 @@ namespace ProcessControllerBlock
             ThreadPool.QueueUserWorkItem(new WaitCallback(this.RefreshConfiguration));
         }
 
-        private void RefreshConfiguration(object parameter)
+        private void RefreshConfiguration(object state)
         {
             // Change events arrive before the writer has finished and often several per save;
             // waiting a second lets the file settle before it is read again.
